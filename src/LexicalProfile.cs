@@ -169,7 +169,7 @@ public static class LexicalProfile
             string stem = w[..^3];
             yield return stem; yield return stem + "e"; // having → have, making → make
             if (stem.Length > 2 && stem[^1] == stem[^2]) yield return stem[..^1]; // running → run
-            if (stem.EndsWith('y')) yield return stem[..^1] + "ie"; // dying → die, tying → tie
+            if (stem.EndsWith('y')) yield return stem[..^1] + "ie"; // untying → untie
         }
         // A comparative or superlative strips to its stem.
         foreach (string ending in new[] { "est", "er" })
@@ -220,8 +220,8 @@ public static class LexicalProfile
     {
         var d = new Dictionary<string,string>(StringComparer.Ordinal);
         foreach (string line in ("""
-            am be|is be|are be|was be|were be|been be|being be|has have|had have|having have|does do|did do|done do|
-            went go|gone go|goes go|saw see|seen see|took take|taken take|made make|came come|got get|gotten get|
+            am be|is be|are be|was be|were be|been be|being be|has have|had have|having have|does do|did do|done do|doing do|
+            went go|gone go|goes go|going go|using use|saw see|seen see|took take|taken take|made make|came come|got get|gotten get|
             gave give|given give|knew know|known know|thought think|told tell|said say|says say|found find|left leave|
             felt feel|kept keep|brought bring|bought buy|began begin|begun begin|ran run|wrote write|written write|
             spoke speak|spoken speak|stood stand|understood understand|heard hear|met meet|paid pay|sent send|
@@ -232,7 +232,7 @@ public static class LexicalProfile
             rose rise|risen rise|shook shake|shaken shake|hid hide|hidden hide|bit bite|bitten bite|fed feed|
             fought fight|sought seek|dealt deal|swam swim|sang sing|sung sing|rang ring|rung ring|drew draw|
             drawn draw|froze freeze|frozen freeze|stole steal|stolen steal|woke wake|woken wake|hung hang|
-            laid lay|lain lie|lay lie|became become|overcame overcome|undertook undertake|withdrew withdraw|
+            laid lay|lain lie|lay lie|lying lie|dying die|tying tie|became become|overcame overcome|undertook undertake|withdrew withdraw|
             men man|women woman|children child|people person|feet foot|teeth tooth|mice mouse|geese goose|
             lives life|wives wife|knives knife|leaves leaf|halves half|shelves shelf|analyses analysis|crises crisis|
             criteria criterion|phenomena phenomenon|better good|best good|worse bad|worst bad|further far|

@@ -608,6 +608,7 @@ public sealed class LiveSessions : IDisposable
         int _messages;                  // identifiant de secours du texte en cours
         string? _startPrompt;           // message de départ, tenu en attendant le processus
         readonly List<string> _startImages = [];
+        (string Text, List<string> Images)? _launchMessage;   // écrit au lancement, réécrit si la reprise échoue
         readonly Dictionary<string, JsonObject> _asks = new(StringComparer.Ordinal);
 
         public ClaudeLive(LiveSessions owner, string id, LiveLaunch launch, bool existing)
@@ -792,11 +793,13 @@ public sealed class LiveSessions : IDisposable
                     Owner._log.Info($"Session claude hebergee {Id} : processus lance (pid {Process?.Id}, {(resume ? "reprise" : "creation")}).");
                     EmitState();
                     // Le message de départ, tenu en attendant le processus, lui est écrit maintenant.
+                    _launchMessage = null;
                     if (_startPrompt is { } start)
                     {
                         _startPrompt = null;
                         var withImages = _startImages.ToList();
                         _startImages.Clear();
+                        _launchMessage = (start, withImages);
                         // The held start message is written only now, after the process exists,
                         // with the images collected while waiting.
                         WriteUser(start, withImages);
@@ -1139,6 +1142,8 @@ public sealed class LiveSessions : IDisposable
                     Input = null;
                     Generation++;
                     Launching = true;
+                    // The CLI quit before reading the message written at launch: it goes to the new process.
+                    if (_launchMessage is { } held) { _startPrompt = held.Text; _startImages.AddRange(held.Images); }
                     Emit("notice", new JsonObject { ["text"] = "La session est introuvable sur le disque : elle repart sans son historique." });
                     _ = Task.Run(StartProcess);
                     return;

@@ -3,6 +3,9 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Organizator.Services;
 
+// The start configures process-wide state (PATH, the anchors store, the stand-in's fiche): tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Organizator.Tests;
 
 /// <summary>The program as Main runs it, with the stand-ins of stubs/ on PATH: request lines in,

@@ -53,10 +53,10 @@ public sealed class AgentLauncher
         JsonObject? result = null;
         try { result = JsonNode.Parse(await output.ConfigureAwait(false)) as JsonObject; }
         catch (JsonException) { }
-        var failed = result?["is_error"] is JsonValue v && v.TryGetValue<bool>(out var isError) && isError;
-        if (result is null || failed || process.ExitCode != 0)
+        if (result is null || LJ.Bool(result, "is_error") || process.ExitCode != 0)
         {
-            var text = result?["result"] is JsonValue r && r.TryGetValue<string>(out var said) && said.Trim().Length > 0 ? said : await error.ConfigureAwait(false);
+            var said = LJ.Str(result, "result", int.MaxValue);
+            var text = said.Trim().Length > 0 ? said : await error.ConfigureAwait(false);
             throw new InvalidOperationException(VoiceChat.Explain(text, process.ExitCode));
         }
         return result["structured_output"] as JsonObject ?? throw new InvalidOperationException("L'agent n'a pas rendu de fiche.");

@@ -57,7 +57,7 @@ public static class Program
             }
             if (Str(request, "type") == "quit")
             {
-                relaunch = request["relaunch"] is JsonValue v && v.TryGetValue<bool>(out var again) && again;
+                relaunch = LJ.Bool(request, "relaunch");
                 quit = request;
                 break;
             }
@@ -92,14 +92,10 @@ public static class Program
         switch (Str(r, "type"))
         {
             case "live.start":
-                var provider = AgentProvider.Normalize(Str(r, "provider"));
-                var started = await sessions.StartAsync(new LiveLaunch(provider, Str(r, "cwd"), Str(r, "title"), Str(r, "context"),
-                    AgentProvider.RequireModel(Str(r, "model")), AgentProvider.RequireEffort(provider, Str(r, "effort"))), Str(r, "prompt")).ConfigureAwait(false);
+                var started = await sessions.StartAsync(Launch(r, Str(r, "context")), Str(r, "prompt")).ConfigureAwait(false);
                 return JsonSerializer.SerializeToNode(started, LineJson);
             case "live.open":
-                var opened = AgentProvider.Normalize(Str(r, "provider"));
-                sessions.Open(Str(r, "sessionId"), new LiveLaunch(opened, Str(r, "cwd"), Str(r, "title"), "",
-                    AgentProvider.RequireModel(Str(r, "model")), AgentProvider.RequireEffort(opened, Str(r, "effort"))));
+                sessions.Open(Str(r, "sessionId"), Launch(r, ""));
                 return new JsonObject { ["opened"] = true };
             case "live.send": return sessions.Send(r);
             case "live.stop": return sessions.Stop(Str(r, "sessionId"));
@@ -145,6 +141,14 @@ public static class Program
                 return null;
             }
         }
+    }
+
+    /// <summary>Le lancement d'une conversation tel que la demande le décrit ; modèle et effort vérifiés.</summary>
+    static LiveLaunch Launch(JsonObject r, string context)
+    {
+        var provider = AgentProvider.Normalize(Str(r, "provider"));
+        return new LiveLaunch(provider, Str(r, "cwd"), Str(r, "title"), context,
+            AgentProvider.RequireModel(Str(r, "model")), AgentProvider.RequireEffort(provider, Str(r, "effort")));
     }
 
     static string? Option(string[] args, string name)

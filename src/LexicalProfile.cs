@@ -25,7 +25,7 @@ public static class LexicalProfile
     public static readonly string[] Levels = ["A1", "A2", "B1", "B2", "C1", "C2"];
 
     private static readonly Lazy<Dictionary<string,int>> Words = new(Load);
-    private static readonly Regex Token = new(@"[A-Za-z]+(?:['’][A-Za-z]+)*|\d[\d.,:]*|[.!?]",
+    private static readonly Regex Token = new(@"[A-Za-z]+(?:['’][A-Za-z]+)*|\d+(?:[.,:]\d+)*|[.!?]",
         RegexOptions.CultureInvariant);
 
     public sealed record Profile(int Tokens, double[] Shares, double OffList, string Level95,
@@ -49,7 +49,7 @@ public static class LexicalProfile
             if (tok is "." or "!" or "?") { sentenceStart = true; continue; }
             // Numbers are not counted.
             if (char.IsDigit(tok[0])) { sentenceStart = false; continue; }
-            bool properNoun = char.IsUpper(tok[0]) && !sentenceStart && tok != "I";
+            bool properNoun = char.IsUpper(tok[0]) && !sentenceStart && tok != "I" && !tok.StartsWith("I'") && !tok.StartsWith("I’");
             sentenceStart = false;
             if (properNoun) continue;
             // Split looks only for the straight apostrophe, so curly ones are straightened first.

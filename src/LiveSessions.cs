@@ -71,11 +71,12 @@ public sealed class LiveSessions : IDisposable
         LiveSession session = launch.Provider == "copilot"
             ? new CopilotLive(this, "", launch, false)
             : new ClaudeLive(this, Guid.NewGuid().ToString("D"), launch, false);
-        // Registration happens only after the start completes. A host disposed meanwhile makes the
-        // next line throw, and the new session is not registered.
+        // Registration happens only after the start completes. A host disposed meanwhile stops the
+        // new session's process and makes the next line throw, and the new session is not registered.
         var id = await session.StartAsync(prompt).ConfigureAwait(false);
         lock (_gate)
         {
+            if (_disposed) session.Kill("fermeture d'Organizator", quiet: true);
             ObjectDisposedException.ThrowIf(_disposed, this);
             _sessions[id] = session;
         }
@@ -639,6 +640,9 @@ public sealed class LiveSessions : IDisposable
                 if (Process is not null)
                 {
                     WriteUser(text, images);
+                    // Until the CLI answers, the message also joins the launch message, written again
+                    // if the resume fails.
+                    if (_launchMessage is { } launched) _launchMessage = (launched.Text + "\n\n" + text, [.. launched.Images, .. images]);
                     return;
                 }
                 // Processus pas encore lancé (nouvelle session) ou déjà parti (reprise) :
@@ -784,9 +788,12 @@ public sealed class LiveSessions : IDisposable
             }
             try
             {
-                Spawn(info, (line, gen) => Feed(line, gen));
                 lock (this)
                 {
+                    // A session closed while launching is not started. The spawn happens under the
+                    // lock, so a message sent meanwhile waits until the held start message is written.
+                    if (!Launching) return;
+                    Spawn(info, (line, gen) => Feed(line, gen));
                     // Costs are tracked per process, so the seen total restarts at 0 with each
                     // launch.
                     _costSeen = 0;
@@ -1100,6 +1107,7 @@ public sealed class LiveSessions : IDisposable
         void OnResult(JsonElement root)
         {
             HasHistory = true;
+            _launchMessage = null;
             // Per-turn cost is the rise of the reported total. For example, totals of 0.12 then
             // 0.30 give turns of 0.12 and 0.18. A missing total counts as 0, and Max keeps the
             // cost from going negative.
@@ -1142,10 +1150,12 @@ public sealed class LiveSessions : IDisposable
                     Input = null;
                     Generation++;
                     Launching = true;
-                    // The CLI quit before reading the message written at launch: it goes to the new process.
-                    if (_launchMessage is { } held) { _startPrompt = held.Text; _startImages.AddRange(held.Images); }
+                    // The CLI quit before reading the messages written to it: they go to the new process
+                    // as one message, which gets one result.
+                    if (_launchMessage is { } held) { _startPrompt = held.Text; _startImages.AddRange(held.Images); Pending = Math.Min(Pending, 1); }
                     Emit("notice", new JsonObject { ["text"] = "La session est introuvable sur le disque : elle repart sans son historique." });
                     _ = Task.Run(StartProcess);
+                    process.Dispose();
                     return;
                 }
             base.Exited(process, generation);
@@ -1449,7 +1459,8 @@ public sealed class LiveSessions : IDisposable
         protected override void Exited(Process process, int generation)
         {
             lock (this)
-                if (Generation == generation)
+                // A killed process leaves no process behind it: its calls still waiting are failed too.
+                if (Generation == generation || Process is null)
                 {
                     // Fails every call still waiting, so LaunchAsync and PromptAsync return
                     // instead of waiting forever.

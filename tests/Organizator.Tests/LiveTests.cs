@@ -107,9 +107,12 @@ public class LiveTests
         open["cwd"] = h.Work;
         Assert.True((bool)h.Send(open)["ok"]!);
         h.Send(Req("live.send", id, "on reprend"));
+        // Sent before the CLI quits: it goes to the new process with the first one, in one turn.
+        h.Send(Req("live.send", id, "et encore"));
         h.Event("notice", Says("repart sans son historique"));
-        h.Event("text", e => (string?)e["text"] == "Reçu : on reprend");
+        h.Event("text", e => (string?)e["text"] == "Reçu : on reprend\n\net encore");
         h.Event("done");
+        Assert.False((bool)h.Event("state")["busy"]!);
     }
 
     [Fact]

@@ -808,7 +808,9 @@ public sealed class LiveSessions : IDisposable
                         _startImages.Clear();
                         _launchMessage = (start, withImages);
                         // The held start message is written only now, after the process exists,
-                        // with the images collected while waiting.
+                        // with the images collected while waiting. The messages held go out as one,
+                        // which gets one result.
+                        Pending = Math.Min(Pending, 1);
                         WriteUser(start, withImages);
                     }
                 }
@@ -1150,9 +1152,8 @@ public sealed class LiveSessions : IDisposable
                     Input = null;
                     Generation++;
                     Launching = true;
-                    // The CLI quit before reading the messages written to it: they go to the new process
-                    // as one message, which gets one result.
-                    if (_launchMessage is { } held) { _startPrompt = held.Text; _startImages.AddRange(held.Images); Pending = Math.Min(Pending, 1); }
+                    // The CLI quit before reading the messages written to it: they go to the new process.
+                    if (_launchMessage is { } held) { _startPrompt = held.Text; _startImages.AddRange(held.Images); }
                     Emit("notice", new JsonObject { ["text"] = "La session est introuvable sur le disque : elle repart sans son historique." });
                     _ = Task.Run(StartProcess);
                     process.Dispose();

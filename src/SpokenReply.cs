@@ -11,18 +11,18 @@ namespace Organizator.Services;
 internal static class SpokenReply
 {
     /// <summary>Is what was heard just the reply read back?</summary>
-    public static bool Matches(string reply, System.Collections.Generic.IEnumerable<string> spoken)
+    public static bool Matches(string reply, IEnumerable<string> spoken)
     {
-        System.Collections.Generic.List<string> words = Words(reply);
-        System.Collections.Generic.List<string> heard = [.. spoken.SelectMany(Words)];
+        List<string> words = Words(reply);
+        List<string> heard = [.. spoken.SelectMany(Words)];
         // Nothing heard, or a reply with no words, never counts as a match.
         if (heard.Count == 0 || words.Count == 0)
             return false;
         // With a ten-word reply, at least seven words must be heard, and at least 85% of them must
         // be reply words.
-        HashSet<string> of = new(words, System.StringComparer.Ordinal);
+        HashSet<string> replyWords = new(words, StringComparer.Ordinal);
         // Roughly the reply back, with nothing else in it: almost every heard word is one of the reply's.
-        return (double) heard.Count(of.Contains) / heard.Count >= 0.85 && heard.Count >= words.Count * .7;
+        return (double) heard.Count(replyWords.Contains) / heard.Count >= 0.85 && heard.Count >= words.Count * .7;
     }
 
     /// <summary>One language at a time, at most ten segments, each text clipped.</summary>

@@ -37,9 +37,9 @@ public static class LexicalProfile
 
     public static Profile? Of(string text, string? target = null)
     {
-        var grammatical = new int[Levels.Length];
+        var perLevel = new int[Levels.Length];
         int off = 0, tokens = 0;
-        var aboveNiveau = new List<string>();
+        var above = new List<string>();
         // A null or unrecognized target gives -1, which turns off the above-level sampling.
         int targetRank = Array.IndexOf(Levels, target ?? "");
         bool sentenceStart = true;
@@ -62,12 +62,12 @@ public static class LexicalProfile
                 tokens++;
                 // Off-list words join the same sample as above-level words, even without a target.
                 // The sample keeps at most 12 distinct words, in order of first appearance.
-                if (rank < 0) { off++; if (aboveNiveau.Count < 12 && !aboveNiveau.Contains(piece)) aboveNiveau.Add(piece); }
+                if (rank < 0) { off++; if (above.Count < 12 && !above.Contains(piece)) above.Add(piece); }
                 else
                 {
-                    grammatical[rank]++;
-                    if (targetRank >= 0 && rank > targetRank && aboveNiveau.Count < 12 && !aboveNiveau.Contains(piece))
-                        aboveNiveau.Add(piece);
+                    perLevel[rank]++;
+                    if (targetRank >= 0 && rank > targetRank && above.Count < 12 && !above.Contains(piece))
+                        above.Add(piece);
                 }
             }
         }
@@ -75,17 +75,17 @@ public static class LexicalProfile
         if (tokens < 20) return null;
         // Shares are rounded to three decimals, so together with the off-list share they may not
         // sum to exactly 1.
-        double[] shares = grammatical.Select(n => Math.Round((double)n / tokens, 3)).ToArray();
+        double[] shares = perLevel.Select(n => Math.Round((double)n / tokens, 3)).ToArray();
         // Off-list tokens count toward the total but never toward seen. So when more than 5 % of
         // tokens are off list, no level reaches 95 % and the result stays C2+. With 100 tokens and
         // 6 off list, seen tops out at 94, which is below 95.
         string level95 = "C2+"; int seen = 0;
         for (int i = 0; i < Levels.Length; i++)
         {
-            seen += grammatical[i];
+            seen += perLevel[i];
             if (seen >= 0.95 * tokens) { level95 = Levels[i]; break; }
         }
-        return new Profile(tokens, shares, Math.Round((double)off / tokens, 3), level95, aboveNiveau);
+        return new Profile(tokens, shares, Math.Round((double)off / tokens, 3), level95, above);
     }
 
     public static JsonObject ToJson(Profile p) => new()

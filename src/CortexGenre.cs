@@ -239,7 +239,7 @@ namespace Organizator.Services
             string action = LJ.Pick(LJ.Str(prop, "action", 10), Actions, "none");
 
             var steps = new JsonArray();
-            var seenS = new HashSet<string>(StringComparer.Ordinal);
+            var seenSteps = new HashSet<string>(StringComparer.Ordinal);
             foreach (var st in LJ.Objects(prop, "steps"))
             {
                 string refId = LJ.Str(st, "ref", 40);
@@ -249,24 +249,24 @@ namespace Organizator.Services
                 string title = LJ.Str(st, "title", 80).TrimEnd('.', ';', ':');
                 string parent = LJ.Str(st, "parent", 40);
                 // A step may only hang under a ref that was accepted earlier in the list. Its own
-                // ref was just added to seenS, so parent != refId is what stops a step pointing at
+                // ref was just added to seenSteps, so parent != refId is what stops a step pointing at
                 // itself. Any other parent falls back to "" and makes it a main step. For
                 // duplicate refs, the first one wins.
-                if (!Ref.IsMatch(refId) || title.Length == 0 || !seenS.Add(refId) || steps.Count >= MaxSteps) continue;
+                if (!Ref.IsMatch(refId) || title.Length == 0 || !seenSteps.Add(refId) || steps.Count >= MaxSteps) continue;
                 steps.Add(new JsonObject
                 {
                     ["ref"] = refId,
-                    ["parent"] = seenS.Contains(parent) && parent != refId ? parent : "",
+                    ["parent"] = seenSteps.Contains(parent) && parent != refId ? parent : "",
                     ["title"] = title,
                     ["summaryFr"] = LJ.Str(st, "summaryFr", 300),
                     ["query"] = LJ.Str(st, "query", 160),
                 });
             }
 
-            string pTitle = LJ.Str(prop, "title", 80).TrimEnd('.');
+            string proposalTitle = LJ.Str(prop, "title", 80).TrimEnd('.');
             // A proposal with no usable step or no title becomes "none", so the fields below are
             // blanked. The call then fails only if there is no reply text either.
-            if (action != "none" && (steps.Count == 0 || pTitle.Length == 0)) action = "none";
+            if (action != "none" && (steps.Count == 0 || proposalTitle.Length == 0)) action = "none";
             if (reply.Length == 0 && action == "none")
                 throw new InvalidOperationException("L’agent n’a rien répondu.");
 
@@ -282,7 +282,7 @@ namespace Organizator.Services
                     ["action"] = action,
                     ["target"] = action == "revise" && Ref.IsMatch(target) ? target : "",
                     ["attach"] = action == "new" && Ref.IsMatch(attach) ? attach : "",
-                    ["title"] = action == "none" ? "" : pTitle,
+                    ["title"] = action == "none" ? "" : proposalTitle,
                     ["summaryFr"] = action == "none" ? "" : LJ.Str(prop, "summaryFr", 300),
                     ["query"] = action == "none" ? "" : LJ.Str(prop, "query", 160),
                     ["steps"] = action == "none" ? new JsonArray() : steps,

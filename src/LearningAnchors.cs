@@ -5,18 +5,18 @@ using System.Text.Json.Nodes;
 
 namespace Organizator.Services;
 
-// Spec 0039 §6.1 – échantillons CECRL : productions d'apprenants de VRAIS correcteurs (pas des
+// Échantillons CECRL : productions d'apprenants de VRAIS correcteurs (pas des
 // modèles, pas de l'IA seule), servis au coaching comme ancres de niveau, pour la production
 // (Speaking / Writing du Score rédigé) ET pour l'expression orale libre (Vocabulaire en
 // contexte, barre → Coach oral — c'est le même genre d'exercice). `anchors.json` vit dans le
-// dossier data (configurable – spec 0033 §10), sous sa propre clé de verrou ; lu à la demande
+// dossier data (configurable), sous sa propre clé de verrou ; lu à la demande
 // (date de modification).
 public static class LearningAnchors
 {
-  public const string FileName = "anchors.json"; // §6.1 – v1 figée
+  public const string FileName = "anchors.json"; // v1 figée
   public static readonly string[] Levels = ["A1", "A2", "B1", "B2", "C1", "C2"];
 
-  private static readonly object Gate = new(); // clé #7 — anchors.json
+  private static readonly object Gate = new(); // verrou propre à anchors.json
   private static string _path = "";
   private static DateTime _stamp;
   private static List<Sample> _samples = [];
@@ -61,8 +61,8 @@ public static class LearningAnchors
   }
 
   /// <summary>Ancres retenues pour un mode : du niveau le plus bas au plus haut, une réponse par
-  /// niveau — le niveau d'un exercice d'entraînement *est* celui du projet (§6.1). L'exclusion
-  /// écarte l'échantillon source (KU-1). Genre (kind) préféré dès que le niveau a des exemples
+  /// niveau — le niveau d'un exercice d'entraînement *est* celui du projet. L'exclusion
+  /// écarte l'échantillon source. Genre (kind) préféré dès que le niveau a des exemples
   /// du bon genre — sinon n'importe quelle production du niveau (vocabulaire hérite de
   /// read-gist).</summary>
   public static List<Sample> Pick(string kind, string mode, IReadOnlyList<Sample>? from = null,
@@ -89,7 +89,7 @@ public static class LearningAnchors
   /// <summary>Bloc « Exemples » prêt à injecter dans un prompt de coaching, ou "" sans échantillon
   /// de deux niveaux distincts au moins (une ancre seule n'est pas une calibration). `rubric` =
   /// "sw" rappelle la note de la tâche entraînée (0–3 ou « bande U/6 ») de chaque ancre du bon
-  /// genre — attaché à CETTE production seulement, jamais projeté sur un brouillon (KU-3).</summary>
+  /// genre — attaché à CETTE production seulement, jamais projeté sur un brouillon.</summary>
   public static string Block(string kind, string mode, string rubric,
     IReadOnlyList<Sample>? from = null, string exclude = "")
   {

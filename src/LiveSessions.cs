@@ -10,12 +10,12 @@ namespace Organizator.Services;
 
 /// <summary>
 /// Les conversations hébergées par le poste : des agents en mode programmatique qu'Organizator
-/// lance et contrôle lui-même, à l'image d'une session ouverte dans le terminal (\c pty.rs).
-/// <para>Claude Code parle son protocole de contrôle (\c --input-format stream-json) : l'application
+/// lance et contrôle lui-même, à l'image d'une session ouverte dans le terminal (<c>pty.rs</c>).
+/// <para>Claude Code parle son protocole de contrôle (<c>--input-format stream-json</c>) : l'application
 /// envoie les messages de l'utilisateur sur l'entrée standard du processus et lit, ligne par ligne
 /// sur sa sortie, les événements de la réponse — le texte qui s'écrit, les outils utilisés, les
 /// coûts — ainsi que les demandes de permission, relayées à l'utilisateur par le canal de contrôle
-/// (\c --permission-prompt-tool stdio). Les questions de l'agent (\c AskUserQuestion, le plan à
+/// (<c>--permission-prompt-tool stdio</c>). Les questions de l'agent (<c>AskUserQuestion</c>, le plan à
 /// approuver) arrivent par la même voie : le processus attend, l'utilisateur répond, il reprend,
 /// comme dans le terminal.</para>
 /// <para>Copilot n'a pas ce protocole : il parle ACP (session/prompt ↔ session/update), ce qui mappe
@@ -26,8 +26,8 @@ public sealed class LiveSessions : IDisposable
     static readonly TimeSpan TextEvery = TimeSpan.FromMilliseconds(120);
 
     /// <summary>Délai laissé à l'agent pour rendre la main après une interruption, avant que
-    /// l'application clôture le tour côté interface : une CLI encore occupée à écrire son fichier (\c edit,
-    /// \c bash) peut mettre plusieurs secondes à lire l'annulation.</summary>
+    /// l'application clôture le tour côté interface : une CLI encore occupée à écrire son fichier (<c>edit</c>,
+    /// <c>bash</c>) peut mettre plusieurs secondes à lire l'annulation.</summary>
     static readonly TimeSpan InterruptGrace = TimeSpan.FromSeconds(3);
 
     /// <summary>Délai accordé à la CLI Copilot pour s'initialiser et ouvrir sa session.</summary>
@@ -57,7 +57,7 @@ public sealed class LiveSessions : IDisposable
     }
 
     /// <summary>Avancement d'une session hébergée, relayé au poste de travail
-    /// (\c PostTerminalProgress, comme les événements d'un terminal).</summary>
+    /// (<c>PostTerminalProgress</c>, comme les événements d'un terminal).</summary>
     public event Action<JsonObject>? Progress;
 
     // ───────────────────────────── opérations ─────────────────────────────
@@ -242,7 +242,7 @@ public sealed class LiveSessions : IDisposable
         }
 
         /// <summary>Arrête la session et son processus. <paramref name="quiet"/> tait les événements
-        /// \c done et \c state — cas des arrêts décidés par Organizator lui-même (fermeture,
+        /// <c>done</c> et <c>state</c> — cas des arrêts décidés par Organizator lui-même (fermeture,
         /// lancement raté).</summary>
         public bool Kill(string why, bool quiet = false)
         {
@@ -256,13 +256,13 @@ public sealed class LiveSessions : IDisposable
                 Process = null;
                 Input = null;
                 Launching = false;
-                var was = Pending > 0;
+                var wasBusy = Pending > 0;
                 Pending = 0;
                 Question = null;
                 if (!quiet)
                 {
                     // A user close reports the open turn as cancelled; quiet kills stay silent.
-                    if (was) Emit("done", new JsonObject { ["cancelled"] = true });
+                    if (wasBusy) Emit("done", new JsonObject { ["cancelled"] = true });
                     EmitState();
                 }
             }
@@ -319,7 +319,7 @@ public sealed class LiveSessions : IDisposable
             EmitState();
         }
 
-        /// <summary>Démarre le relevé d'un tour que \c send ne précède pas,
+        /// <summary>Démarre le relevé d'un tour que <c>send</c> ne précède pas,
         /// quand l'agent reprend la parole de lui-même.</summary>
         protected void BeginImplicitTurn()
         {
@@ -356,7 +356,7 @@ public sealed class LiveSessions : IDisposable
             FlushText(force: false);
         }
 
-        /// <summary>Le texte fait l'objet d'événements cumulés, au plus une fois par \c TextEvery
+        /// <summary>Le texte fait l'objet d'événements cumulés, au plus une fois par <c>TextEvery</c>
         /// plutôt qu'à chaque jeton ; un texte inchangé ne repart pas.</summary>
         protected void FlushText(bool force)
         {
@@ -459,7 +459,7 @@ public sealed class LiveSessions : IDisposable
 
         /// <summary>Lance le processus et pompe ses deux sorties dans un thread de fond :
         /// l'entrée standard reste ouverte au profit des messages envoyés ensuite.
-        /// Chaque sortie d'\c onLine appartient à un lancement : si le processus a été
+        /// Chaque sortie d'<c>onLine</c> appartient à un lancement : si le processus a été
         /// abandonné entre-temps, elle n'a plus le droit d'écrire dans le relevé du suivant.</summary>
         protected int Spawn(ProcessStartInfo info, Func<string, int, bool> onLine)
         {
@@ -562,18 +562,18 @@ public sealed class LiveSessions : IDisposable
 
     // ───────────────────────────── Claude Code ─────────────────────────────
 
-    /// <summary>Pilotage par le protocole de contrôle (\c stream-json), à l'image de
-    /// \c ClaudeSession côté terminal : un processus par session, mené du début à la fin.
+    /// <summary>Pilotage par le protocole de contrôle (<c>stream-json</c>), à l'image de
+    /// <c>ClaudeSession</c> côté terminal : un processus par session, mené du début à la fin.
     /// <para>Le premier message de l'utilisateur démarre le processus ; une fois celui-ci lancé,
     /// les messages voyagent sur l'entrée standard, un par ligne. Les demandes de permission
-    /// et les questions de l'agent (\c AskUserQuestion, \c ExitPlanMode) arrivent par le canal
-    /// de contrôle (\c can_use_tool) ; l'outil MCP interne \c show_document y passe aussi.</para></summary>
+    /// et les questions de l'agent (<c>AskUserQuestion</c>, <c>ExitPlanMode</c>) arrivent par le canal
+    /// de contrôle (<c>can_use_tool</c>) ; l'outil MCP interne <c>show_document</c> y passe aussi.</para></summary>
     sealed class ClaudeLive : LiveSession
     {
         const string McpServer = "organizator";
         const string ShowTool = "show_document";
 
-        /// <summary>Schéma annoncé à la CLI pour \c show_document.</summary>
+        /// <summary>Schéma annoncé à la CLI pour <c>show_document</c>.</summary>
         static JsonObject ShowToolDefinition() => new()
         {
             ["name"] = ShowTool,
@@ -594,7 +594,7 @@ public sealed class LiveSessions : IDisposable
             },
         };
 
-        /// <summary>Configuration MCP passée à \c --mcp-config : un serveur de type \c sdk,
+        /// <summary>Configuration MCP passée à <c>--mcp-config</c> : un serveur de type <c>sdk</c>,
         /// dont les messages passent par le canal de contrôle.</summary>
         static readonly string McpConfig = new JsonObject
         {
@@ -682,7 +682,7 @@ public sealed class LiveSessions : IDisposable
                     });
                 }
                 catch (Exception) { }
-                // L'interruption est progressive : \c error_during_execution ne revient
+                // L'interruption est progressive : error_during_execution ne revient
                 // qu'après que les outils en cours se sont arrêtés. Sans retour quelques
                 // secondes plus tard, on rend la main côté interface.
                 var generation = Generation;
@@ -777,7 +777,7 @@ public sealed class LiveSessions : IDisposable
                 }
                 if (Launch.Model.Length > 0) { info.ArgumentList.Add("--model"); info.ArgumentList.Add(Launch.Model); }
                 if (Launch.Effort.Length > 0) { info.ArgumentList.Add("--effort"); info.ArgumentList.Add(Launch.Effort); }
-                // Le contexte passe en system prompt d'ajout (\c --append-system-prompt).
+                // Le contexte passe en system prompt d'ajout (--append-system-prompt).
                 if (!string.IsNullOrWhiteSpace(Launch.Context))
                 {
                     info.ArgumentList.Add("--append-system-prompt");
@@ -1085,7 +1085,7 @@ public sealed class LiveSessions : IDisposable
             return Rpc(id, result);
         }
 
-        /// <summary>Le document s'ouvre dans le panneau de droite de la conversation (événement \c show).</summary>
+        /// <summary>Le document s'ouvre dans le panneau de droite de la conversation (événement <c>show</c>).</summary>
         JsonObject ShowDocument(JsonNode? id, JsonElement input)
         {
             var path = Text(input, "path").Trim();
@@ -1165,7 +1165,7 @@ public sealed class LiveSessions : IDisposable
 
     // ───────────────────────────── GitHub Copilot (ACP) ─────────────────────────────
 
-    /// <summary>Pilotage par ACP (\c copilot --acp) : requêtes JSON-RPC dans les deux sens sur
+    /// <summary>Pilotage par ACP (<c>copilot --acp</c>) : requêtes JSON-RPC dans les deux sens sur
     /// l'entrée et la sortie standard, pour répondre aux permissions et relayer le texte.</summary>
     sealed class CopilotLive(LiveSessions owner, string id, LiveLaunch launch, bool existing) : LiveSession(owner, id, launch, existing)
     {
@@ -1182,7 +1182,6 @@ public sealed class LiveSessions : IDisposable
         {
             // Copilot ne prend pas de titre ni de contexte en drapeaux : on préfixe le premier message.
             var title = AgentLauncher.FirstLine(Launch.Title).Trim();
-            // Copilot takes no title or context flags, so they are prefixed to the first message.
             // For example, title T, context C and prompt P give "T\n\nC\n\nP". The title alone is
             // never sent.
             var first = JoinBlocks(Launch.Context, prompt);
